@@ -283,7 +283,7 @@ public class InstallerService
 
             WriteStep("Zapisujem číselníky do databázy...");
             var domainResult = await Helper.WriteApiDomains(settings, ct);
-            if (!domainResult.Ok)
+            if (!domainResult.Success)
             {
                 throw new Exception($"Chyba pri dopĺňaní číselníka API domén: {domainResult.Error}");
             }
@@ -347,19 +347,19 @@ public class InstallerService
             if (FromHub(lorrilioApiVersion))
             {
                 var recordResult = await Helper.WriteVersionInfo(settings, lorrilioApiVersion, ct);
-                if (!recordResult.Ok)
+                if (!recordResult.Success)
                 {
                     throw new Exception($"Chyba pri zápise informácií o verzii: {recordResult.Error}");
                 }
 
                 recordResult = await Helper.WriteVersionDownloadTimestamp(settings, lorrilioApiVersion, ct);
-                if (!recordResult.Ok)
+                if (!recordResult.Success)
                 {
                     throw new Exception($"Chyba pri zápise časového údaja stiahnutia verzie: {recordResult.Error}");
                 }
 
                 recordResult = await Helper.WriteVersionInstallStatus(settings, lorrilioApiVersion, 'R', ct);
-                if (!recordResult.Ok)
+                if (!recordResult.Success)
                 {
                     throw new Exception($"Chyba pri zápise stavu inštalácie verzie: {recordResult.Error}");
                 }
@@ -581,7 +581,7 @@ public class InstallerService
             if (FromHub(lorrilioApiVersion))
             {
                 var recordResult = await Helper.WriteVersionInstallStatus(settings, lorrilioApiVersion, 'O', ct);
-                if (!recordResult.Ok)
+                if (!recordResult.Success)
                 {
                     AddError($"Stav inštalácie verzie {lorrilioApiVersion.VersionNumber} sa nepodarilo zapísať " +
                         $"(dl.dl_version_install): {recordResult.Error}. Inštalácia prebehla, ale v databáze nie je " +

@@ -829,7 +829,7 @@ public class MainViewModel : INotifyPropertyChanged
             if (!await CheckPortAvailableAsync())
                 return;
 
-            foreach (var urlCheck in await _installer.CheckUrlAvailabilityAsync())
+            foreach (var urlCheck in await _installer.CheckUrlAvailabilityAsync(CancellationToken.None))
             {
                 // FTP je len informatívne – jeho nedostupnosť inštaláciu nezablokuje.
                 var informational = urlCheck.Name.Contains("FTP", StringComparison.OrdinalIgnoreCase);
@@ -941,7 +941,7 @@ public class MainViewModel : INotifyPropertyChanged
 
                 // Hľadá sa verzia API zodpovedajúca databáze, nie najvyššia
                 // ponúkaná v katalógu.
-                var apiCheck = await _installer.CheckApiVersionForDatabaseAsync(Settings);
+                var apiCheck = await _installer.CheckApiVersionForDatabaseAsync(Settings, CancellationToken.None);
 
                 if (apiCheck.Version is null)
                 {
@@ -975,7 +975,7 @@ public class MainViewModel : INotifyPropertyChanged
                 };
                 UrlCheckResults.Add(versionItem);
 
-                var version = await _installer.CheckInstallerVersionAsync(InstallerVersion, Settings);
+                var version = await _installer.CheckInstallerVersionAsync(InstallerVersion, Settings, CancellationToken.None);
                 if (version.Error is not null)
                 {
                     // Pri balíkoch z hubu chyba overenia verzie inštaláciu zastaví.
@@ -994,12 +994,12 @@ public class MainViewModel : INotifyPropertyChanged
                         LocalizationManager.Instance["License_Version_NotVerifiedLocal"], version.Error);
                     OnPropertyChanged(nameof(UrlCheckResults));
                 }
-                else if (!version.IsUpToDate)
+                else if (!version.IsLatest)
                 {
                     versionItem.IsAvailable = false;
                     versionItem.StatusText = string.Format(
                         LocalizationManager.Instance["Error_VersionOutdatedAvailable"],
-                        version.CurrentVersion, version.AvailableVersion);
+                        InstallerVersion, version.NewerVersion);
                     OnPropertyChanged(nameof(UrlCheckResults));
                     MessageBox.Show(
                         LocalizationManager.Instance["Error_VersionOutdated"],
@@ -1187,7 +1187,7 @@ public class MainViewModel : INotifyPropertyChanged
 
     private async Task ReportApiDependenciesAsync(AltevoHubVersion version)
     {
-        var deps = await _installer.DescribeApiDependenciesAsync(version);
+        var deps = await _installer.DescribeApiDependenciesAsync(version, CancellationToken.None);
         if (deps.Error is not null)
         {
             _installer.Logger.Detail(LocalizationManager.Instance["Check_ApiDependencies"] + ": " + deps.Error);
@@ -2208,7 +2208,7 @@ public class MainViewModel : INotifyPropertyChanged
         };
         UrlCheckResults.Add(item);
 
-        var state = await ApiUserService.CheckAsync(Settings);
+        var state = await ApiUserService.CheckAsync(Settings, CancellationToken.None);
 
         _installer.Logger.Detail(
             $"API užívateľ '{Settings.ApiUsername}': zistené={state.Determined}, existuje={state.Exists}, " +
@@ -2272,7 +2272,7 @@ public class MainViewModel : INotifyPropertyChanged
         };
         UrlCheckResults.Add(item);
 
-        var state = await ApiUserService.CheckRolesGrantableAsync(Settings);
+        var state = await ApiUserService.CheckRolesGrantableAsync(Settings, CancellationToken.None);
 
         _installer.Logger.Detail(
             $"Role pre '{Settings.ApiUsername}': zistené={state.Determined}, " +
