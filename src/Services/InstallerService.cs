@@ -140,9 +140,9 @@ public class InstallerService
     /// </summary>
     private static string QuoteArgument(string value) => "\"" + value.Replace("\"", string.Empty) + "\"";
 
-    public void InitAltevoHubService(string installCode)
+    public void InitAltevoHubService(string installCode, string hubUrl = AltevoEndpoints.AltevoHub)
     {
-        _altevoHubService = new AltevoHubService(AltevoHubBaseUrl, installCode);
+        _altevoHubService = new AltevoHubService(hubUrl, installCode);
         _installationCode = installCode;
     }
 
@@ -151,9 +151,9 @@ public class InstallerService
         // Here we check one URL from AltevoHUB and verify several ALTEVO services for availability.
         var urlsToCheck = new[]
         {
-            ("ALTEVO HUB", "https://packages.example/version"),
-            ("Licenčný server ALTEVO", AlisUrl),
-            ("Mailový server ALTEVO", EmailUrl)
+            ("ALTEVO HUB", AltevoEndpoints.AltevoHubVersion),
+            ("Licenčný server ALTEVO", AltevoEndpoints.Alis),
+            ("Mailový server ALTEVO", AltevoEndpoints.EmailSender)
         };
 
         var results = new List<UrlCheckResult>();
@@ -170,7 +170,7 @@ public class InstallerService
                 var received = DateTime.UtcNow;
 
                 HubClock.Reading? clock = null;
-                if (url == "https://packages.example/version")
+                if (url == AltevoEndpoints.AltevoHubVersion)
                 {
                     var serverTime = response.IsSuccessStatusCode
                         ? (await response.Content.ReadAsStringAsync(ct)).Trim()
@@ -190,7 +190,7 @@ public class InstallerService
         }
 
         // Verify the FTP address.
-        var ftpAvailability = await CheckFtpAvailabilityAsync("ALTEVO FTP", FtpUrl, ct);
+        var ftpAvailability = await CheckFtpAvailabilityAsync("ALTEVO FTP", AltevoEndpoints.Ftp, ct);
         results.Add(ftpAvailability);
 
         return results;
@@ -541,6 +541,8 @@ public class InstallerService
             SetProgress(72);
             WriteStep("Vytváram finálnu konfiguráciu...");
             CreateFinalAppsettings(appsettingsPath, settings);
+            MetricsService.ConfigureMetrics(appsettingsPath, settings.CustomerId, settings.EnableMetrics,
+                settings.ServerAgentApiKey, settings.ServerAgentUrls, settings.EnableServerAgent);
 
             SetProgress(78);
             WriteStep("Pridávam pravidlo firewallu...");
