@@ -1571,7 +1571,7 @@ public class InstallerService
             if (string.IsNullOrWhiteSpace(privateKeyPath) || !File.Exists(privateKeyPath))
             {
                 throw new FileNotFoundException(
-                    Loc["Error_HttpsPfxFileNotFound"],
+                    string.Format(Loc["Error_CertificatePrivateKeyFileNotFound"], privateKeyPath),
                     privateKeyPath);
             }
 
@@ -1733,13 +1733,18 @@ public class InstallerService
      * Configuration
      * ═══════════════════════════════════════════════════════════════════════════════════════════════════════════ */
 
-    private void CreateInitialAppsettings(string path, InstallSettings settings)
+    internal void CreateInitialAppsettings(string path, InstallSettings settings)
     {
         var template = (byte[])Strings.ResourceManager.GetObject("appsettings-first")!;
         var root = JsonNode.Parse(Encoding.UTF8.GetString(template)) as JsonObject ?? new JsonObject();
 
         CreateCommonSettings(root, settings);
         ApplySerilogSettings(root, settings);
+
+        if (settings.Https)
+        {
+            ApplyHttpsSettings(root, settings);
+        }
 
         File.WriteAllText(path, root.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
     }

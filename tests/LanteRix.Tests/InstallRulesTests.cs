@@ -1,3 +1,5 @@
+using System.Text.Json.Nodes;
+using LanteRix.Models;
 using LanteRix.Services;
 
 namespace LanteRix.Tests;
@@ -110,5 +112,25 @@ public class InstallRulesTests
                 Assert.Contains("x := ';';", s.Text);
             },
             s => Assert.Equal("select 1 from dual", s.Text));
+    }
+
+    [Fact]
+    public void FirstConfigurationOfAnHttpsInstallServesHttps()
+    {
+        var path = Path.GetTempFileName();
+        try
+        {
+            var settings = new InstallSettings { Port = 5443, Https = true, UsePfxCertificate = true, CertificatePfxPath = "api.pfx" };
+
+            new InstallerService().CreateInitialAppsettings(path, settings);
+
+            var root = JsonNode.Parse(File.ReadAllText(path))!;
+            Assert.Equal("https://*:5443", (string?)root["Urls"]);
+            Assert.Equal("api.pfx", (string?)root["Kestrel"]!["Endpoints"]!["Https"]!["Certificate"]!["Path"]);
+        }
+        finally
+        {
+            File.Delete(path);
+        }
     }
 }
