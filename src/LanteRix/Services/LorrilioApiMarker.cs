@@ -1,5 +1,4 @@
 using System.IO;
-using System.Text.Json;
 using System.Text.Json.Nodes;
 
 namespace LanteRix.Services;
@@ -13,12 +12,6 @@ namespace LanteRix.Services;
 /// </summary>
 public static class LorrilioApiMarker
 {
-    private static readonly JsonDocumentOptions Lenient = new()
-    {
-        CommentHandling = JsonCommentHandling.Skip,
-        AllowTrailingCommas = true
-    };
-
     public static bool IsLorrilioApiDirectory(string? dir)
     {
         if (string.IsNullOrWhiteSpace(dir))
@@ -37,7 +30,7 @@ public static class LorrilioApiMarker
             var appsettings = Path.Combine(dir, "appsettings.json");
             return entries.Length > 0
                    && File.Exists(appsettings)
-                   && JsonNode.Parse(File.ReadAllText(appsettings), documentOptions: Lenient)?["SpinConnections"] is JsonObject;
+                   && JsonProperties.Parse(File.ReadAllText(appsettings))?["SpinConnections"] is JsonObject;
         }
         catch
         {
