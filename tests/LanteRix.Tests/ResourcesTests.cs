@@ -9,7 +9,12 @@ using Xunit;
 
 namespace LanteRix.Tests;
 
+/// <summary>Switching the language changes the process-wide texts: nothing else runs beside it.</summary>
+[CollectionDefinition(nameof(ResourcesTests), DisableParallelization = true)]
+public class LanguageSwitchCollection;
+
 /// <summary>The resources the program ships: texts in both languages, appsettings templates, SQL scripts.</summary>
+[Collection(nameof(ResourcesTests))]
 public class ResourcesTests
 {
     static readonly CultureInfo Slovak = new("sk");
@@ -58,6 +63,26 @@ public class ResourcesTests
         }
 
         Assert.Empty(problems);
+    }
+
+    [Fact]
+    public void ChosenLanguageSwitchesTheTextsAndTellsTheWindow()
+    {
+        var loc = LocalizationManager.Instance;
+        var changed = new List<string?>();
+        loc.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
+        try
+        {
+            loc.SetLanguage("en");
+            Assert.Equal("Next", loc["Btn_Next"]);
+            loc.SetLanguage("sk");
+            Assert.Equal(Strings.ResourceManager.GetString("Btn_Next", Slovak), loc["Btn_Next"]);
+            Assert.Equal(["Item[]", "Item[]"], changed);
+        }
+        finally
+        {
+            loc.SetLanguage("sk");
+        }
     }
 
     [Theory]
