@@ -29,7 +29,7 @@ public class InstallerService
     /// <summary>
     /// Outgoing calls – AltevoHUB and the checked services – through the configured proxy.
     /// </summary>
-    private static readonly HttpClient Client = new(new SocketsHttpHandler
+    internal static readonly HttpClient Client = new(new SocketsHttpHandler
     {
         PooledConnectionLifetime = TimeSpan.FromMinutes(5),
         Proxy = InstallerProxy.Current,

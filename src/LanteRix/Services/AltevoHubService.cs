@@ -26,7 +26,7 @@ namespace LanteRix.Services;
 public class AltevoHubService
 {
     /// <summary>A call towards AltevoHUB gives up after this long (a download: waiting for the answer to begin).</summary>
-    public static readonly TimeSpan RequestTimeout = TimeSpan.FromSeconds(150);
+    public static TimeSpan RequestTimeout => Client.Timeout;
 
     /// <summary>The system the installer's modules belong to in AltevoHUB.</summary>
     private const string HubSystem = "SPIN";
@@ -34,15 +34,8 @@ public class AltevoHubService
     /// <summary>Under this module the hub is told the release of the database's scripts.</summary>
     private const string DatabaseModule = "DB";
 
-    private static readonly HttpClient Client = new(new SocketsHttpHandler
-    {
-        PooledConnectionLifetime = TimeSpan.FromMinutes(5),
-        Proxy = InstallerProxy.Current,
-        UseProxy = true
-    })
-    {
-        Timeout = RequestTimeout
-    };
+    /// <summary>The installer's client for outgoing calls, through the configured proxy.</summary>
+    private static HttpClient Client => InstallerService.Client;
 
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
 

@@ -17,17 +17,8 @@ public static class LicenseService
     /// <summary>The installation's <c>data.xml</c> as the DL schema keeps it.</summary>
     private const string DataXmlQuery = "select x.obsah from dl.dl_xml x where upper(x.nazov) = 'DATA.XML'";
 
-    private static readonly TimeSpan RequestTimeout = TimeSpan.FromSeconds(60);
-
-    private static readonly HttpClient Client = new(new SocketsHttpHandler
-    {
-        PooledConnectionLifetime = TimeSpan.FromMinutes(5),
-        Proxy = InstallerProxy.Current,
-        UseProxy = true
-    })
-    {
-        Timeout = RequestTimeout
-    };
+    /// <summary>The installer's client for outgoing calls, through the configured proxy.</summary>
+    private static HttpClient Client => InstallerService.Client;
 
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
 
@@ -117,7 +108,7 @@ public static class LicenseService
         {
             return Refused(installCode, exception is JsonException
                 ? exception.Message
-                : HttpFailure.Describe(exception, RequestTimeout, watch.Elapsed));
+                : HttpFailure.Describe(exception, Client.Timeout, watch.Elapsed));
         }
     }
 
