@@ -87,13 +87,6 @@ public sealed class StandInListener : IDisposable
         await response.OutputStream.WriteAsync(body);
     }
 
-    public void Dispose()
-    {
-        if (_listener.IsListening)
-        {
-            _listener.Stop();
-        }
-
-        _listener.Close();
-    }
+    /// <summary>Stops and closes in one call: a Close after a Stop would bind the port once more to let it go.</summary>
+    public void Dispose() => _listener.Close();
 }
