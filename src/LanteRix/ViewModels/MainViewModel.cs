@@ -457,7 +457,7 @@ public class MainViewModel : INotifyPropertyChanged
         if (configured is not null)
             return;   // konfigurácia existuje a proxy nepoužíva – to je jej rozhodnutie
 
-        var detected = await Task.Run(() => ProxyDetectionService.DetectFor(AltevoHubProbeUrl), ct);
+        var detected = await Task.Run(() => ProxyDetectionService.DetectFor(AltevoEndpoints.AltevoHub), ct);
         if (detected is null || !StillApplies())
             return;
 
@@ -1140,7 +1140,7 @@ public class MainViewModel : INotifyPropertyChanged
         }
         else
         {
-            var detected = await Task.Run(() => ProxyDetectionService.DetectFor(AltevoHubProbeUrl));
+            var detected = await Task.Run(() => ProxyDetectionService.DetectFor(AltevoEndpoints.AltevoHub));
             status = detected is null
                          ? LocalizationManager.Instance["Proxy_NotUsed"]
                          : string.Format(LocalizationManager.Instance["Proxy_SystemDetected"], detected);
@@ -1434,7 +1434,7 @@ public class MainViewModel : INotifyPropertyChanged
             problems,
             updateAppsettings,
             logFile,
-            "https://support-portal.example/");
+            SupportInfo.CustomerPortalUrl);
 
         LogText += Environment.NewLine + message + Environment.NewLine;
         MessageBox.Show(message, LocalizationManager.Instance["Support_Title"], MessageBoxButton.OK, MessageBoxImage.Warning);
