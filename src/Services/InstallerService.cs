@@ -668,7 +668,7 @@ public class InstallerService
                 {
                     WriteProblem($"  - {error}");
                 }
-                WriteProblem(string.Format(Loc["Support_ContactLogLine"], "https://helpdesk.example/"));
+                WriteProblem(string.Format(Loc["Support_ContactLogLine"], SupportInfo.CustomerPortalUrl));
             }
 
             WriteStep("Konfigurácia: " + InstalledAppsettingsPath);
