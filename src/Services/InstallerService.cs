@@ -696,6 +696,7 @@ public class InstallerService
                 WriteProblem("Podrobnosti v logu: " + Logger.FilePath);
             }
 
+            ct.ThrowIfCancellationRequested();  // a step failed by the cancel (e.g. ORA-01013) ends as cancelled
             throw;
         }
         finally
