@@ -31,7 +31,7 @@ namespace LanteRix.Services
         }
 
         /// <summary>
-        /// Sets <c>Metrics:EnabledMetrics</c> and <c>ServerAgent:Enabled</c> in the given
+        /// Sets <c>Metrics:EnabledMetrics</c> and <c>ServerAgent:Enabled</c>, <c>ApiKey</c> and <c>Urls</c> in the given
         /// appsettings.json, working on the raw JSON tree; does nothing when the file is missing.</summary>
         public static void ConfigureMetrics(string appsettingsPath, string customerId, bool enableMetrics, string? serverAgentApiKey, string? serverAgentUrls, bool enableServerAgent)
         {
@@ -45,6 +45,8 @@ namespace LanteRix.Services
 
             var serverAgent = root["ServerAgent"] as JsonObject ?? new JsonObject();
             serverAgent["Enabled"] = enableServerAgent;
+            serverAgent["ApiKey"] = serverAgentApiKey;
+            serverAgent["Urls"] = serverAgentUrls;
             root["ServerAgent"] = serverAgent;
 
             var options = new JsonSerializerOptions { WriteIndented = true };

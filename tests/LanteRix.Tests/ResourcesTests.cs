@@ -149,6 +149,7 @@ public class ResourcesTests
             var root = JsonNode.Parse(File.ReadAllText(path))!;
             Assert.False((bool)root["Metrics"]!["EnabledMetrics"]!);
             Assert.True((bool)root["ServerAgent"]!["Enabled"]!);
+            Assert.Equal(("key", "https://agent"), MetricsService.DetectExistingServerAgent(path));
             Assert.NotNull(root["LorrilioUpdate"]);
 
             var missing = Path.Combine(dir, "missing.json");
