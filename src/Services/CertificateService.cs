@@ -73,7 +73,7 @@ public static class CertificateService
     {
         using var store = new X509Store(storeName, storeLocation);
         store.Open(OpenFlags.ReadWrite);
-        var found = store.Certificates.Find(X509FindType.FindBySubjectName, subjectCommonName, validOnly: false);
+        var found = store.Certificates.Find(X509FindType.FindBySubjectDistinguishedName, $"CN={subjectCommonName}", validOnly: false);
         if (found.Count > 0)
             store.RemoveRange(found);
     }
