@@ -67,11 +67,6 @@ public class InstallerService
     /// </summary>
     private static readonly TimeSpan ServiceStopTimeout = TimeSpan.FromMinutes(2);
 
-    private const string AltevoHubBaseUrl = "https://packages.example";
-    private const string AlisUrl = "https://licensing.example";
-    private const string EmailUrl = "https://mailrelay.example";
-    private const string FtpUrl = "ftp://files.example";
-
     private AltevoHubService? _altevoHubService;
     private ServiceAccountChoice.Choice? _serviceAccount;
 
@@ -319,8 +314,7 @@ public class InstallerService
             {
                 // Offline, or a manual installation: the archives are not AltevoHUB ones and carry no version
                 // identification, so nothing is written to dl.dl_version.
-                (zipPath, instantClientPath, lorrilioApiVersion) =
-                    (localPackages.Api, localPackages.InstantClient, lorrilioApiVersion);
+                (zipPath, instantClientPath) = (localPackages.Api, localPackages.InstantClient);
 
                 WriteStep($"Inštaluje sa z archívov v adresári '{settings.PackageDirectory}' – z AltevoHUB sa nesťahuje nič.");
                 WriteDetail($"LORRILIO API: {zipPath}");
@@ -1032,11 +1026,11 @@ public class InstallerService
 
     private async Task GrantServiceAccessToInstallDirAsync(InstallSettings settings, CancellationToken ct)
     {
-        var account = ServiceAccount(settings.ServiceName)!.IcaclsPrincipal;
+        var principal = ServiceAccount(settings.ServiceName)!.IcaclsPrincipal;
 
         // Without inheritance – the folder alone.
         WriteDetail($"Udeľujem prístup účtu služby '{ServiceAccount(settings.ServiceName)!.Name}' k adresáru (bez podadresárov): {settings.InstallDir}");
-        await GrantAsync(settings.InstallDir, $"\"{settings.InstallDir}\" /grant \"{account}:(M)\" /C /Q", ct);
+        await GrantAsync(settings.InstallDir, $"\"{settings.InstallDir}\" /grant \"{principal}:(M)\" /C /Q", ct);
 
         // Explicit inheritance on the directories the service itself owns.
         foreach (var name in InstallDirectoryLayout.OwnNames)
@@ -1048,7 +1042,7 @@ public class InstallerService
             }
 
             WriteDetail($"Udeľujem prístup účtu služby k: {dir}");
-            await GrantAsync(dir, $"\"{dir}\" /grant \"{account}:(OI)(CI)M\" /T /C /Q", ct);
+            await GrantAsync(dir, $"\"{dir}\" /grant \"{principal}:(OI)(CI)M\" /T /C /Q", ct);
         }
     }
 
@@ -1555,7 +1549,6 @@ public class InstallerService
 
             var certificate = store.Certificates
                 .Find(X509FindType.FindBySubjectName, settings.CertificateSubject!, false)
-                .OfType<X509Certificate2>()
                 .FirstOrDefault(x => x.HasPrivateKey);
 
             if (certificate is null)
@@ -2233,14 +2226,12 @@ public class InstallerService
     {
         var local = LocalPackages.Chosen(settings);
 
-        var knownDbVersion = await Helper.GetDbVersionAsync(settings, ct);
+        var dbVersion = await Helper.GetDbVersionAsync(settings, ct);
 
-        if (knownDbVersion is null)
+        if (dbVersion is null)
         {
             return new ApiVersionForDatabase(null, null, Loc["License_DbVersion_NA"]);
         }
-
-        var dbVersion = knownDbVersion;
 
         if (local)
         {
@@ -2557,7 +2548,7 @@ public class InstallerService
 
             WriteDetail(string.Format(Loc["Info_CurrentSddl"], currentSddl));
 
-            var saceString = $"(A;;CCLCSWRPWPLOCRRC;;;{sid})";
+            var ace = $"(A;;CCLCSWRPWPLOCRRC;;;{sid})";
 
             if (currentSddl.Contains(sid, StringComparison.OrdinalIgnoreCase))
             {
@@ -2565,7 +2556,7 @@ public class InstallerService
                 return;
             }
 
-            var newSddl = AddAceToSddl(currentSddl, saceString);
+            var newSddl = AddAceToSddl(currentSddl, ace);
 
             if (newSddl is null)
             {
@@ -2820,11 +2811,9 @@ public class InstallerService
 
         for (var attempt = 1; attempt <= 5; attempt++)
         {
-            var exit = await RunProcessAsync("sc", createArgs, ct,
+            result = await RunProcessAsync("sc", createArgs, ct,
                 ignoreErrors: attempt < 5,
                 quiet: attempt < 5);
-
-            result = exit;
 
             if (result == 0 || result != 1072 || attempt >= 5)
             {
@@ -3034,13 +3023,13 @@ public class InstallerService
                 if (error.Contains("CryptographicException", StringComparison.OrdinalIgnoreCase)
                     && error.Contains("Dpapi", StringComparison.OrdinalIgnoreCase))
                 {
-                    var account = accountProfile.Exists
+                    var profileNote = accountProfile.Exists
                         ? $"Profil toho účtu existuje ({accountProfile.Path}), takže príčina bude inde."
                         : $"Ten účet nemá profil používateľa – {accountProfile.Reason}.";
 
                     throw new InvalidOperationException(
                         $"API nedokázalo vytvoriť šifrovací kľúč pre secrets pod účtom služby " +
-                        $"'{ServiceAccount(settings.ServiceName)!.Name}'. {account} " +
+                        $"'{ServiceAccount(settings.ServiceName)!.Name}'. {profileNote} " +
                         "Kľúče sa chránia cez DPAPI v kontexte používateľa, čo vyžaduje profil toho účtu. " +
                         "Rieši to ochrana kľúčov na úrovni stroja v API (ProtectKeysWithDpapi(true)) – " +
                         "virtuálny účet služby profil nedostane, takže hľadať spôsob, ako mu ho vytvoriť, " +
@@ -3073,7 +3062,7 @@ public class InstallerService
         var slowStartExplained = false;
         ExplainSlowStart(initialStartExitCode);
 
-        var unmatchedListener = (PortListenerService.Listener?)null;
+        PortListenerService.Listener? unmatchedListener = null;
 
         while (startedAt.Elapsed < ServiceStartTimeout)
         {
@@ -3155,7 +3144,7 @@ public class InstallerService
 
         void ExplainSlowStart(int startExitCode)
         {
-            if (startExitCode != 1053 || slowStartExplained)
+            if (startExitCode != SelfUpdateTestService.StartTimeoutExitCode || slowStartExplained)
             {
                 return;
             }
@@ -3178,14 +3167,14 @@ public class InstallerService
     {
         var account = ServiceAccount(serviceName)!;
 
-        var target = account.Sid is { } sid
+        var profile = account.Sid is { } sid
             ? ServiceAccountProfile.ForSid(new SecurityIdentifier(sid))
             : ServiceAccountProfile.For(serviceName);
 
-        WriteDetail(target.Exists
-            ? $"Profil účtu služby '{account.Name}': {target.Path}"
-            : $"Účet služby '{account.Name}' nemá profil používateľa – {target.Reason}.");
+        WriteDetail(profile.Exists
+            ? $"Profil účtu služby '{account.Name}': {profile.Path}"
+            : $"Účet služby '{account.Name}' nemá profil používateľa – {profile.Reason}.");
 
-        return target;
+        return profile;
     }
 }

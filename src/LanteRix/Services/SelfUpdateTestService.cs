@@ -12,7 +12,7 @@ namespace LanteRix.Services;
 public static class SelfUpdateTestService
 {
     /// <summary>Windows' own limit for a service start ran out (ERROR_SERVICE_REQUEST_TIMEOUT).</summary>
-    private const int StartTimeoutExitCode = 1053;
+    internal const int StartTimeoutExitCode = 1053;
 
     /// <summary>The installation's configuration: neither replaced by the package nor copied aside.</summary>
     private const string Configuration = "appsettings.json";
