@@ -15,7 +15,6 @@ namespace LanteRix.ViewModels;
 public class MainViewModel : INotifyPropertyChanged
 {
     private const string InstallDirUnderDrive = @"Lorrilio\LorrilioAPI";
-    private const string AltevoHubProbeUrl = "https://update-hub.example";
 
     private readonly InstallerService _installer = new();
     private CancellationTokenSource? _installCts;
@@ -34,18 +33,7 @@ public class MainViewModel : INotifyPropertyChanged
     private bool _isApiUsersLoading = false;
     private bool _apiMandantsLoaded = false;
     private bool _isApiMandantsLoading = false;
-    private MainViewModel.AutoFilledValues _autoFilled = new(
-        ApiUsername: null,
-        ApiPassword: null,
-        DLPassword: null,
-        DataSource: null,
-        InstallDir: null,
-        ServiceName: null,
-        CertificateSubject: null,
-        MandantId: null,
-        UserId: null,
-        SummaryMail: null
-    );
+    private AutoFilledValues _autoFilled;
     private readonly Dictionary<string, IisDetectionService.AppsettingsBackup> _appsettingsBackups = new(StringComparer.OrdinalIgnoreCase);
     private bool _installCompleted;
     private bool _checksInvalidatedWhileRunning;
@@ -421,7 +409,7 @@ public class MainViewModel : INotifyPropertyChanged
         if (PathsEqual(Settings.ServiceInstallDir, preferred) || PathsEqual(Settings.IisPhysicalPath, preferred))
             return preferred;
 
-        if (!string.Equals(Settings.ServiceName, "SyvafenLorrilioAPI", StringComparison.OrdinalIgnoreCase) ||
+        if (!string.Equals(Settings.ServiceName, InstallSettings.BaseServiceName, StringComparison.OrdinalIgnoreCase) ||
             IsNonEmptyDirectory(preferred))
         {
             return FindFreeInstallDir(preferred, port);
@@ -628,12 +616,12 @@ public class MainViewModel : INotifyPropertyChanged
 
         IisStatusText += "\n" + Loc["IIS_WillBeStopped"];
 
-        var (chartsApiKey, chartsUrl) = MetricsService.DetectExistingServerAgent(appsettingsPath);
-        if (!string.IsNullOrEmpty(chartsApiKey))
+        var (serverAgentApiKey, serverAgentUrls) = MetricsService.DetectExistingServerAgent(appsettingsPath);
+        if (!string.IsNullOrEmpty(serverAgentApiKey))
         {
             Settings.ServerAgentDetected = true;
-            Settings.ServerAgentApiKey = chartsApiKey;
-            Settings.ServerAgentUrls = chartsUrl ?? string.Empty;
+            Settings.ServerAgentApiKey = serverAgentApiKey;
+            Settings.ServerAgentUrls = serverAgentUrls ?? string.Empty;
             Settings.EnableServerAgent = true;
         }
     }
@@ -1030,7 +1018,6 @@ public class MainViewModel : INotifyPropertyChanged
                 if (licenseResult.IsValid)
                 {
                     licItem.IsAvailable = true;
-                    licItem.StatusText = LocalizationManager.Instance["License_OK"] + " (" + licenseResult.InstallCode + ")";
                     licItem.StatusText = $"{LocalizationManager.Instance["License_OK"]}{Environment.NewLine}{licenseResult.BranchRegNumber}{Environment.NewLine}{licenseResult.BranchName}";
                     if (!string.IsNullOrEmpty(licenseResult.InstallCode))
                     {
@@ -1424,7 +1411,7 @@ public class MainViewModel : INotifyPropertyChanged
     /// bude pýtať.</summary>
     private void ShowSupportRequired(string messageTemplate, string problems)
     {
-        var updateAppsettings = _installer.InstalledAppsettingsPath
+        var appsettingsPath = _installer.InstalledAppsettingsPath
                                 ?? Path.Combine(Settings.InstallDir, "Api", "appsettings.json");
 
         var logFile = _installer.Logger.FilePath ?? LocalizationManager.Instance["Support_LogNotAvailable"];
@@ -1432,7 +1419,7 @@ public class MainViewModel : INotifyPropertyChanged
         var message = string.Format(
             messageTemplate,
             problems,
-            updateAppsettings,
+            appsettingsPath,
             logFile,
             SupportInfo.CustomerPortalUrl);
 
@@ -1632,7 +1619,7 @@ public class MainViewModel : INotifyPropertyChanged
                 {
                     using var store = new X509Store(storeName, StoreLocation.LocalMachine);
                     store.Open(OpenFlags.ReadOnly);
-                    foreach (var cert in store.Certificates.OfType<X509Certificate2>())
+                    foreach (var cert in store.Certificates)
                     {
                         if (certLocations.TryAdd(cert.Thumbprint, storeName))
                             allCerts.Add(cert);
