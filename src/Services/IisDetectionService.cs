@@ -11,7 +11,7 @@ namespace LanteRix.Services;
 public static class IisDetectionService
 {
     private const string LegacyAppsettingsPath = @"C:\inetpub\wwwroot\LorrilioApi\appsettings.json";
-    private const string BackupEntryName = "appsettings.json";
+    private const string AppsettingsFileName = "appsettings.json";
 
     private static string AppcmdPath =>
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "System32", "inetsrv", "appcmd.exe");
@@ -109,7 +109,7 @@ public static class IisDetectionService
         using var zipStream = new ZipOutputStream(fileStream);
         zipStream.SetLevel(9);
         zipStream.Password = password;
-        var entry = new ZipEntry(BackupEntryName)
+        var entry = new ZipEntry(AppsettingsFileName)
         {
             DateTime = File.GetLastWriteTime(sourcePath),
             AESKeySize = 256,
@@ -124,8 +124,8 @@ public static class IisDetectionService
     private static void VerifyEncryptedZip(string zipPath, string password, string sourcePath)
     {
         using var zip = new ICSharpCode.SharpZipLib.Zip.ZipFile(File.OpenRead(zipPath)) { Password = password };
-        var entry = zip.GetEntry(BackupEntryName)
-                    ?? throw new InvalidOperationException($"V zálohe '{zipPath}' chýba položka '{BackupEntryName}'.");
+        var entry = zip.GetEntry(AppsettingsFileName)
+                    ?? throw new InvalidOperationException($"V zálohe '{zipPath}' chýba položka '{AppsettingsFileName}'.");
         using var input = zip.GetInputStream(entry);
         using var restored = new MemoryStream();
         input.CopyTo(restored);
@@ -353,7 +353,6 @@ public static class IisDetectionService
             // false = aj neplatný/vypršaný certifikát s rovnakým odtlačkom (overuje sa zvlášť).
             var certificate = store.Certificates
                 .Find(X509FindType.FindByThumbprint, thumbprint, validOnly: false)
-                .OfType<X509Certificate2>()
                 .FirstOrDefault();
             if (certificate == null)
                 return new IisCertificate(thumbprint, storeName, Subject: null, HasPrivateKey: false, IsTrustedForSsl: false);
@@ -412,7 +411,7 @@ public static class IisDetectionService
     {
         if (physicalPath == null)
             return null;
-        var path = Path.Combine(physicalPath, BackupEntryName);
+        var path = Path.Combine(physicalPath, AppsettingsFileName);
         return File.Exists(path) ? path : null;
     }
 

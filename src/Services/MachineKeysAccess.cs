@@ -37,13 +37,13 @@ public static class MachineKeysAccess
         if (!string.IsNullOrWhiteSpace(serviceSid)) serviceIdentities.Add(serviceSid);
 
         // the first rule about creating files for one of these identities decides
-        var deny = list.FirstOrDefault(rule =>
+        var decisive = list.FirstOrDefault(rule =>
             Inherits(rule)
             && Effective(rule.FileSystemRights).HasFlag(System.Security.AccessControl.FileSystemRights.CreateFiles)
             && IsOneOf(rule, serviceIdentities));
-        bool createDenied = deny?.AccessControlType == System.Security.AccessControl.AccessControlType.Deny;
+        bool createDenied = decisive?.AccessControlType == System.Security.AccessControl.AccessControlType.Deny;
 
-        bool createAllowed = deny?.AccessControlType == System.Security.AccessControl.AccessControlType.Allow;
+        bool createAllowed = decisive?.AccessControlType == System.Security.AccessControl.AccessControlType.Allow;
 
         // System, Administrators and Creator Owner are expected to read new key files; anyone
         // else granted read on them is an exposure
@@ -56,31 +56,30 @@ public static class MachineKeysAccess
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToList();
 
-        return new Verdict(createAllowed, exposedTo, createDenied ? deny!.IdentityReference.Value : null,
-            createDenied && deny!.IsInherited, null);
+        return new Verdict(createAllowed, exposedTo, createDenied ? decisive!.IdentityReference.Value : null,
+            createDenied && decisive!.IsInherited, null);
     }
 
     /// <summary>Expands the generic bits of an access mask into the specific rights they stand for.</summary>
     internal static System.Security.AccessControl.FileSystemRights Effective(System.Security.AccessControl.FileSystemRights rights)
     {
-        var generic = rights;
-        var effective = generic & (System.Security.AccessControl.FileSystemRights)0x0FFF_FFFF; // all but the generic bits
-        if (generic.HasFlag((System.Security.AccessControl.FileSystemRights)GenericAll))
+        var effective = rights & (System.Security.AccessControl.FileSystemRights)0x0FFF_FFFF; // all but the generic bits
+        if (rights.HasFlag((System.Security.AccessControl.FileSystemRights)GenericAll))
             effective |= System.Security.AccessControl.FileSystemRights.FullControl;
-        if (generic.HasFlag(unchecked((System.Security.AccessControl.FileSystemRights)GenericRead)))
+        if (rights.HasFlag(unchecked((System.Security.AccessControl.FileSystemRights)GenericRead)))
             effective |= System.Security.AccessControl.FileSystemRights.ListDirectory
                        | System.Security.AccessControl.FileSystemRights.ReadExtendedAttributes
                        | System.Security.AccessControl.FileSystemRights.ReadAttributes
                        | System.Security.AccessControl.FileSystemRights.ReadPermissions
                        | System.Security.AccessControl.FileSystemRights.Synchronize;
-        if (generic.HasFlag((System.Security.AccessControl.FileSystemRights)GenericWrite))
+        if (rights.HasFlag((System.Security.AccessControl.FileSystemRights)GenericWrite))
             effective |= System.Security.AccessControl.FileSystemRights.CreateFiles
                        | System.Security.AccessControl.FileSystemRights.AppendData
                        | System.Security.AccessControl.FileSystemRights.WriteExtendedAttributes
                        | System.Security.AccessControl.FileSystemRights.WriteAttributes
                        | System.Security.AccessControl.FileSystemRights.ReadPermissions
                        | System.Security.AccessControl.FileSystemRights.Synchronize;
-        if (generic.HasFlag((System.Security.AccessControl.FileSystemRights)GenericExecute))
+        if (rights.HasFlag((System.Security.AccessControl.FileSystemRights)GenericExecute))
             effective |= System.Security.AccessControl.FileSystemRights.ExecuteFile
                        | System.Security.AccessControl.FileSystemRights.ReadAttributes
                        | System.Security.AccessControl.FileSystemRights.ReadPermissions

@@ -252,9 +252,7 @@ public static class ApiUserService
 
     private static bool IsIdentifierCharacter(char c)
     {
-        bool ok = char.IsAsciiLetterOrDigit(c);
-        ok = ok || c == '#' || c == '$' || c == '_';
-        return ok;
+        return char.IsAsciiLetterOrDigit(c) || c == '#' || c == '$' || c == '_';
     }
 
     /// <summary>

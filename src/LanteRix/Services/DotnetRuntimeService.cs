@@ -223,9 +223,9 @@ public static class DotnetRuntimeService
             }
 
             var runtimes = new List<InstalledRuntime>();
-            var pattern = System.Text.RegularExpressions.Regex.Matches(
+            var matches = System.Text.RegularExpressions.Regex.Matches(
                 output, @"^(\S+)\s+(\S+)\s+\[", System.Text.RegularExpressions.RegexOptions.Multiline);
-            foreach (System.Text.RegularExpressions.Match match in pattern)
+            foreach (System.Text.RegularExpressions.Match match in matches)
             {
                 if (TryParseVersion(match.Groups[2].Value, out var version))
                 {

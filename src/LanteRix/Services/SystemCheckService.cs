@@ -52,7 +52,7 @@ public static class SystemCheckService
         details.Add("Edícia (EditionID): " + (editionId ?? "nezistená"));
         details.Add($"Architektúra OS: {architecture}");
         details.Add($"Verzia CLR inštalátora: {Environment.Version}");
-        details.Add("Podporovaný je aj Oracle Linux 8 – 10 (mimo dosahu tohto inštalátora).");
+        details.Add($"Podporovaný je aj {SupportedLinux} (mimo dosahu tohto inštalátora).");
 
         details.AddRange(DescribeInstalledRuntimes());
 

@@ -257,22 +257,22 @@ public static class WindowsServiceDetectionService
                 return null;
             }
 
-            var installDir = Path.GetDirectoryName(executablePath);
+            var serviceDir = Path.GetDirectoryName(executablePath);
 
-            if (!LorrilioApiMarker.IsLorrilioApiDirectory(installDir))
+            if (!LorrilioApiMarker.IsLorrilioApiDirectory(serviceDir))
             {
                 return null;
             }
 
             // The installation root is the parent of the service's directory.
-            var installRoot = installDir != null
-                ? Path.GetDirectoryName(installDir)
+            var installRoot = serviceDir != null
+                ? Path.GetDirectoryName(serviceDir)
                 : null;
 
             string? appsettingsPath = null;
-            if (installDir != null)
+            if (serviceDir != null)
             {
-                var candidate = Path.Combine(installDir, "appsettings.json");
+                var candidate = Path.Combine(serviceDir, "appsettings.json");
                 if (File.Exists(candidate))
                 {
                     appsettingsPath = candidate;
