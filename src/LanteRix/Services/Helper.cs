@@ -268,27 +268,6 @@ end;";
       }
    }
 
-   private static async Task<(bool Success, string? Error)> ExecuteSqlAsync(InstallSettings settings, string sql, CancellationToken cancellationToken, params object[] parameters)
-   {
-      try
-      {
-         string connectionString = BuildConnectionString("DL", settings.DLPassword, settings.DataSource);
-
-         await using OracleConnection conn = new OracleConnection(connectionString);
-         await conn.OpenAsync(cancellationToken);
-
-         await using OracleCommand cmd = conn.CreateCommand();
-         cmd.CommandText = sql;
-         await cmd.ExecuteNonQueryAsync(cancellationToken);
-
-         return (true, null);
-      }
-      catch (Exception ex)
-      {
-         return (false, ex.Message);
-      }
-   }
-
    private static async Task<(bool Success, string? Error)> ExecuteSqlAtAsync(InstallSettings settings, string sql, CancellationToken cancellationToken, params object[] parameters)
    {
       try
