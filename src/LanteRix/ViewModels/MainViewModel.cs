@@ -1412,7 +1412,7 @@ public class MainViewModel : INotifyPropertyChanged
     private void ShowSupportRequired(string messageTemplate, string problems)
     {
         var appsettingsPath = _installer.InstalledAppsettingsPath
-                                ?? Path.Combine(Settings.InstallDir, "Api", "appsettings.json");
+                              ?? Path.Combine(Settings.InstallDir, "Api", "appsettings.json");
 
         var logFile = _installer.Logger.FilePath ?? LocalizationManager.Instance["Support_LogNotAvailable"];
 
