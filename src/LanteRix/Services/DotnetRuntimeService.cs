@@ -216,15 +216,16 @@ public static class DotnetRuntimeService
                 return null;
             }
 
-            var output = process.StandardOutput.ReadToEnd();
-            if (!process.WaitForExit(15_000))
+            var output = process.StandardOutput.ReadToEndAsync();
+            if (!process.WaitForExit(15_000) || !output.Wait(15_000))
             {
+                process.Kill(true);
                 return null;
             }
 
             var runtimes = new List<InstalledRuntime>();
             var matches = System.Text.RegularExpressions.Regex.Matches(
-                output, @"^(\S+)\s+(\S+)\s+\[", System.Text.RegularExpressions.RegexOptions.Multiline);
+                output.Result, @"^(\S+)\s+(\S+)\s+\[", System.Text.RegularExpressions.RegexOptions.Multiline);
             foreach (System.Text.RegularExpressions.Match match in matches)
             {
                 if (TryParseVersion(match.Groups[2].Value, out var version))
@@ -244,7 +245,8 @@ public static class DotnetRuntimeService
     /// <summary>
     /// Či nainštalovaný runtime vyhovuje požiadavke podľa roll-forward politiky:
     /// "Disable" vyžaduje presne rovnakú verziu, "Major" a "LatestMajor" akúkoľvek
-    /// rovnakú alebo vyššiu, ostatné rovnaký major a rovnakú alebo vyššiu verziu.
+    /// rovnakú alebo vyššiu, "LatestPatch" rovnaký major aj minor a rovnakú alebo vyššiu,
+    /// ostatné rovnaký major a rovnakú alebo vyššiu verziu.
     /// </summary>
     private static bool Satisfies(InstalledRuntime runtime, RequiredFramework required)
     {
@@ -257,6 +259,8 @@ public static class DotnetRuntimeService
         {
             "disable" => runtime.Version == required.Version,
             "major" or "latestmajor" => runtime.Version >= required.Version,
+            "latestpatch" => runtime.Version.Major == required.Version.Major && runtime.Version.Minor == required.Version.Minor
+                && runtime.Version >= required.Version,
             _ => runtime.Version.Major == required.Version.Major && runtime.Version >= required.Version,
         };
     }
