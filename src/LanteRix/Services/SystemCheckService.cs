@@ -206,12 +206,13 @@ public static class SystemCheckService
                 return new[] { "Nainštalované .NET runtime: nezistené (dotnet sa nepodarilo spustiť)" };
             }
 
-            var output = process.StandardOutput.ReadToEnd();
-            if (!process.WaitForExit(15000))
+            var output = process.StandardOutput.ReadToEndAsync();
+            if (!process.WaitForExit(15000) || !output.Wait(15000))
             {
+                process.Kill(true);
                 return new[] { "Nainštalované .NET runtime: nezistené (dotnet neodpovedal)" };
             }
-            var runtimes = output.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList();
+            var runtimes = output.Result.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList();
 
             if (runtimes.Count == 0)
             {
