@@ -51,7 +51,7 @@ public static class PortListenerService
             using var process = Process.Start(new ProcessStartInfo
             {
                 FileName = "netstat",
-                Arguments = "-ano -p TCP",
+                Arguments = "-ano",
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
                 UseShellExecute = false,
