@@ -112,6 +112,7 @@ public class InstallRulesTests
                 Assert.Contains("x := ';';", s.Text);
             },
             s => Assert.Equal("select 1 from dual", s.Text));
+        Assert.Equal("PKB", SqlScript.Split("create or replace editionable package pkB as\nend pkB;\n/").Single().PackageName);
     }
 
     [Fact]

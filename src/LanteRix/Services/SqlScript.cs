@@ -32,7 +32,7 @@ public static class SqlScript
 
     /// <summary>Názov balíka (alebo tela balíka), ktorý príkaz vytvára.</summary>
     private static readonly Regex PackageStart = new(
-        @"^create\s+(or\s+replace\s+)?package\s+(body\s+)?([A-Za-z][A-Za-z0-9_$#]*)\s",
+        @"^create\s+(or\s+replace\s+)?((no)?force\s+)?((non)?editionable\s+)?package\s+(body\s+)?([A-Za-z][A-Za-z0-9_$#]*)\s",
         RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
     private static readonly string[] SqlPlusCommands =
@@ -145,7 +145,7 @@ public static class SqlScript
     private static string? PackageName(string statement)
     {
         var match = PackageStart.Match(StripComments(statement).TrimStart());
-        return match.Success ? match.Groups[3].Value.ToUpperInvariant() : null;
+        return match.Success ? match.Groups[7].Value.ToUpperInvariant() : null;
     }
 
     private static bool IsSqlPlusCommand(string trimmed)
