@@ -45,7 +45,7 @@ public static class Helper
          await using OracleDataReader reader = await cmd.ExecuteReaderAsync(cancellationToken);
          while (await reader.ReadAsync(cancellationToken))
          {
-            return reader[0].ToString();
+            return reader.IsDBNull(0) ? defaultValue : reader[0].ToString();
          }
          return defaultValue;
       }
