@@ -52,6 +52,17 @@ public class HubClockTests
     }
 
     [Fact]
+    public void TheHubTimeIsReportedInUtcWhateverOffsetItIsStatedWith()
+    {
+        using var response = new HttpResponseMessage(HttpStatusCode.OK);
+
+        var reading = HubClock.Read(response, Sent, Received, "2026-03-01T14:00:01+02:00");
+
+        Assert.Equal(TimeSpan.Zero, reading.Behind);
+        Assert.Contains("2026-03-01 12:00:01 UTC", HubClock.Report(reading));
+    }
+
+    [Fact]
     public async Task AHubThatCannotBeReachedIsAReadingWithItsProblem()
     {
         using var client = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };

@@ -94,7 +94,7 @@ public static class HubClock
             : reading.Noticeable ? "podpis ešte prejde" : "v poriadku";
 
         return $"hodiny tohto zariadenia {(behind >= TimeSpan.Zero ? "meškajú" : "idú napred")} o {FormatDifference(behind)} – " +
-            $"{verdict} (čas AltevoHUB {reading.HubTime:yyyy-MM-dd HH:mm:ss} UTC podľa {reading.Source}, " +
+            $"{verdict} (čas AltevoHUB {reading.HubTime?.UtcDateTime:yyyy-MM-dd HH:mm:ss} UTC podľa {reading.Source}, " +
             $"požiadavka trvala {reading.RoundTrip.TotalMilliseconds:0} ms)";
     }
 
