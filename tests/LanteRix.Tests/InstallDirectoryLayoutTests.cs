@@ -50,6 +50,18 @@ public sealed class InstallDirectoryLayoutTests : IDisposable
         Assert.Null(InstallDirectoryLayout.Foreign(Path.Combine(_dir, "missing")));
     }
 
+    [Fact]
+    public void TheHighestVersionedInstantClientFolderIsUsed()
+    {
+        foreach (var version in new[] { "instantclient_23_9", "instantclient_23_10" })
+        {
+            Directory.CreateDirectory(Path.Combine(_dir, "InstantClient", version));
+            File.WriteAllText(Path.Combine(_dir, "InstantClient", version, "sqlplus.exe"), "x");
+        }
+
+        Assert.Equal(Path.Combine(_dir, "InstantClient", "instantclient_23_10", "sqlplus.exe"), InstantClientService.FindSqlPlus(_dir));
+    }
+
     [Theory]
     [InlineData("a/Api", true)]
     [InlineData("a/Api/../../b", false)]

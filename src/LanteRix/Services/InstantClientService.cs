@@ -1,4 +1,5 @@
 using System.IO;
+using System.Text.RegularExpressions;
 
 namespace LanteRix.Services;
 
@@ -26,7 +27,7 @@ public static class InstantClientService
         try
         {
             return Directory.EnumerateDirectories(Path.GetDirectoryName(expected)!)
-                .OrderByDescending(dir => dir, StringComparer.OrdinalIgnoreCase)
+                .OrderByDescending(dir => Regex.Replace(dir, @"\d+", number => number.Value.PadLeft(10, '0')), StringComparer.OrdinalIgnoreCase)
                 .Select(dir => Path.Combine(dir, SqlPlusFileName))
                 .FirstOrDefault(File.Exists);
         }
