@@ -65,7 +65,9 @@ public static class ServiceAccountChoice
         // Keys are created only when the ring holds none; doing so needs the account's profile.
         var profile = account.Sid is { } sid
             ? ServiceAccountProfile.ForSid(new System.Security.Principal.SecurityIdentifier(sid))
-            : ServiceAccountProfile.For(serviceName);
+            : account.IsVirtual
+                ? ServiceAccountProfile.For(serviceName)
+                : new ServiceAccountProfile.Result(false, null, null);
 
         return new Decision(account, previous, hasKeys, hasKeys != Ternary.True && !profile.Exists);
     }
